@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class RoomList : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}
