@@ -134,10 +134,11 @@ public static class Program
             case "toggle" when target && target.GetComponent<Toggle>():
                 target.GetComponent<Toggle>().isOn = !target.GetComponent<Toggle>().isOn;
                 break;
-            case "hold" when a.Length > 1 && Enum.TryParse(a[1], true, out KeyCode key):
-                Input.held.Add(key);
+            case "hold" when a.Length > 1 && a[1].Split('+').All(k => Enum.TryParse(k, true, out KeyCode _)):
+                KeyCode[] keys = a[1].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
+                Input.held.UnionWith(keys);
                 Frames(Count(2));
-                Input.held.Remove(key);
+                Input.held.ExceptWith(keys);
                 break;
             case "mouse" when a.Length > 2 && float.TryParse(a[1], out Input.mouseX) && float.TryParse(a[2], out Input.mouseY):
                 Frames(Count(3));
