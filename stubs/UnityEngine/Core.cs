@@ -17,6 +17,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other && this == other;
         public override int GetHashCode() => base.GetHashCode();
+        public override string ToString() => $"{name} ({GetType().FullName})";
 
         public static void Destroy(Object o)
         {
