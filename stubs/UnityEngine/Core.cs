@@ -101,6 +101,7 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+        internal static T[] Live<T>() => all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
         internal Component Attach(Component c)
         {
@@ -207,8 +208,7 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        static IEnumerable<MonoBehaviour> Live(bool enabledOnly) =>
-            GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).Where(b => !enabledOnly || b.enabled).ToArray();
+        static IEnumerable<MonoBehaviour> Live(bool enabledOnly) => GameObject.Live<MonoBehaviour>().Where(b => !enabledOnly || b.enabled);
 
         static void Each(string message)
         {

@@ -69,15 +69,14 @@ namespace UnityEngine
         // One step: joints hand their forces to what they hold, free bodies fall and move, joined bodies keep their offset.
         internal static void Step(float dt)
         {
-            Rigidbody[] bodies = GameObject.all.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Rigidbody>()).Where(b => b).ToArray();
-            FixedJoint[] joints = GameObject.all.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<FixedJoint>())
-                .Where(j => j && j.connectedBody && j.GetComponent<Rigidbody>()).ToArray();
-            foreach (FixedJoint j in joints)
+            (FixedJoint joint, Rigidbody body)[] joints = GameObject.Live<FixedJoint>().Where(j => j.connectedBody)
+                .Select(j => (j, j.GetComponent<Rigidbody>())).Where(p => p.Item2).ToArray();
+            foreach ((FixedJoint joint, Rigidbody body) in joints)
             {
-                j.connectedBody.force += j.GetComponent<Rigidbody>().force;
-                j.GetComponent<Rigidbody>().force = Vector3.zero;
+                joint.connectedBody.force += body.force;
+                body.force = Vector3.zero;
             }
-            foreach (Rigidbody b in bodies)
+            foreach (Rigidbody b in GameObject.Live<Rigidbody>())
             {
                 if (!b.isKinematic)
                 {
@@ -89,10 +88,10 @@ namespace UnityEngine
                 }
                 b.force = Vector3.zero;
             }
-            foreach (FixedJoint j in joints)
+            foreach ((FixedJoint joint, Rigidbody body) in joints)
             {
-                j.GetComponent<Rigidbody>().position = j.connectedBody.position + j.offset;
-                j.GetComponent<Rigidbody>().linearVelocity = j.connectedBody.linearVelocity;
+                body.position = joint.connectedBody.position + joint.offset;
+                body.linearVelocity = joint.connectedBody.linearVelocity;
             }
         }
 
@@ -102,7 +101,7 @@ namespace UnityEngine
             hit = default;
             float nearest = maxDistance;
             Vector3 d = direction.normalized;
-            foreach (BoxCollider box in GameObject.all.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<BoxCollider>()).Where(b => b))
+            foreach (BoxCollider box in GameObject.Live<BoxCollider>())
             {
                 Vector3 c = box.transform.position, h = box.transform.localScale / 2;
                 float[] o = { origin.x - c.x, origin.y - c.y, origin.z - c.z }, dir = { d.x, d.y, d.z }, half = { Math.Abs(h.x), Math.Abs(h.y), Math.Abs(h.z) };
