@@ -15,10 +15,11 @@ namespace Unity.Netcode
         public bool IsHost { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
+        public Dictionary<ulong, NetworkClient> ConnectedClients => IsServer ? clients : throw new InvalidOperationException("ConnectedClients should only be accessed on server.");
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
+        internal readonly Dictionary<ulong, NetworkClient> clients = new Dictionary<ulong, NetworkClient>();
         internal ulong nextObjectId;
         ulong nextClientId;
 
@@ -42,7 +43,7 @@ namespace Unity.Netcode
         {
             foreach (NetworkObject o in SpawnManager.SpawnedObjects.Values.ToArray())
                 o.Despawn(true);
-            ConnectedClients.Clear();
+            clients.Clear();
             (IsServer, IsClient, IsHost, IsConnectedClient) = (false, false, false, false);
         }
 
@@ -56,15 +57,15 @@ namespace Unity.Netcode
                 Shutdown();
                 return;
             }
-            ConnectedClients[clientId].PlayerObject.Despawn(true);
-            ConnectedClients.Remove(clientId);
+            clients[clientId].PlayerObject.Despawn(true);
+            clients.Remove(clientId);
             OnClientDisconnectCallback?.Invoke(clientId);
         }
 
         ulong Connect(ulong clientId)
         {
             NetworkObject player = SpawnManager.InstantiateAndSpawn(PlayerPrefab.GetComponent<NetworkObject>(), clientId);
-            ConnectedClients[clientId] = new NetworkClient { ClientId = clientId, PlayerObject = player };
+            clients[clientId] = new NetworkClient { ClientId = clientId, PlayerObject = player };
             IsConnectedClient = true;
             OnClientConnectedCallback?.Invoke(clientId);
             return clientId;
@@ -89,7 +90,7 @@ namespace Unity.Netcode
         }
 
         public NetworkObject GetPlayerNetworkObject(ulong clientId) =>
-            NetworkManager.Singleton.ConnectedClients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
+            NetworkManager.Singleton.clients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
     }
 
     public class NetworkObject : Component

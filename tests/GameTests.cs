@@ -41,7 +41,7 @@ public class GameTests
     }
 
     static NetworkManager Network => NetworkManager.Singleton;
-    static GameObject Player => Network.ConnectedClients[Network.LocalClientId].PlayerObject.gameObject;
+    static GameObject Player => Network.SpawnManager.GetPlayerNetworkObject(Network.LocalClientId).gameObject;
     static SettingsMenu Settings => GameObject.Find("Canvas").GetComponent<SettingsMenu>();
     static GameObject[] Pieces(bool spawned) => GameObject.all.Where(g => g.name.StartsWith("Piece_") && g.GetComponent<NetworkObject>().NetworkObjectId > 0 == spawned).ToArray();
 
@@ -80,6 +80,11 @@ public class GameTests
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.Empty(Pieces(false));
         Assert.NotEmpty(Pieces(true));
+        PlayerPrefs.SetInt("SelectedMic", 2);
+        NewScene();
+        Host();
+        Assert.Contains("Error: Failed to set up voice chat", log.ToString());
+        Assert.Null(GameObject.Find("LoadingScreen"));
     }
 
     [Fact]
@@ -90,6 +95,11 @@ public class GameTests
         Assert.Equal(1ul, Network.LocalClientId);
         Assert.Null(GameObject.Find("MainPanel"));
         Assert.Contains("joined positional channel Proximity_", log.ToString());
+        Run("hold Escape", "click BackButton");
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Box("Untagged", true);
+        Run("hold E");
+        Assert.NotNull(GameObject.Find("Left_Arm_1"));
     }
 
     [Theory]
@@ -136,6 +146,8 @@ public class GameTests
         Run("hold W 10", "hold Escape");
         Assert.Equal((CursorLockMode.None, Player.transform.position.y), (Cursor.lockState, GameObject.Find("MainPanel").transform.position.y));
         Assert.Null(GameObject.Find("PlayerCamera"));
+        Run("peer join");
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Run("click BackButton");
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.Null(GameObject.Find("MainPanel"));
@@ -235,6 +247,8 @@ public class GameTests
     public void ALeaversArmsAreDroppedByTheOthers()
     {
         Host();
+        Run("hold Escape", "click LeaveButton");
+        Host();
         Run("peer join", "wait");
         Grabber remote = Network.ConnectedClients[1].PlayerObject.GetComponent<Grabber>();
         ServerRpcParams sender = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } };
@@ -242,7 +256,8 @@ public class GameTests
             .Invoke(remote, new object[] { Pieces(true)[2].GetComponent<NetworkObject>().NetworkObjectId, new Vector3(0, 1, 3), true, sender });
         Assert.NotNull(GameObject.Find("Left_Arm_1"));
         Run("peer leave 1");
-        Assert.Contains("Removing arms for disconnected client: 1", log.ToString());
+        Assert.Single(Regex.Matches(log.ToString(), "Removing arms for disconnected client: 1"));
+        Assert.True(VivoxService.Instance.IsLoggedIn);
         Assert.Null(GameObject.Find("Left_Arm_1") ?? GameObject.Find("Left_Point_1"));
         Assert.False(Network.ConnectedClients.ContainsKey(1));
     }

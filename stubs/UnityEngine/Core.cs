@@ -23,18 +23,23 @@ namespace UnityEngine
         {
             if (!o)
                 return;
-            o.destroyed = true;
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray())
                     Destroy(child.gameObject);
+                // As in Unity, an object's components are all still there while their OnDestroy messages run.
                 foreach (Component c in go.components.ToArray())
-                    Destroy(c);
+                    Time.Send(c, "OnDestroy");
+                foreach (Component c in go.components)
+                    c.destroyed = true;
+                go.components.Clear();
+                go.destroyed = true;
                 go.transform.parent = null;
                 GameObject.all.Remove(go);
             }
             else if (o is Component c)
             {
+                c.destroyed = true;
                 c.gameObject.components.Remove(c);
                 Time.Send(c, "OnDestroy");
             }
@@ -173,8 +178,22 @@ namespace UnityEngine
 
         public void StartCoroutine(IEnumerator routine)
         {
-            if (routine.MoveNext())
+            if (Step(routine))
                 coroutines.Add(routine);
+        }
+
+        // As in Unity, a coroutine that throws is logged and stopped.
+        internal static bool Step(IEnumerator routine)
+        {
+            try
+            {
+                return routine.MoveNext();
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(e);
+                return false;
+            }
         }
     }
 
@@ -202,7 +221,7 @@ namespace UnityEngine
             Each("Update");
             foreach (MonoBehaviour b in Live(false))
                 foreach (IEnumerator routine in b.coroutines.ToArray())
-                    if (!routine.MoveNext())
+                    if (!MonoBehaviour.Step(routine))
                         b.coroutines.Remove(routine);
             Each("LateUpdate");
             Input.EndFrame();

@@ -3,6 +3,7 @@ using UnityEngine;
 using Unity.Services.Authentication;
 using Unity.Services.Vivox;
 using Unity.Services.Multiplayer;
+using System.Threading.Tasks;
 
 public class PlayerVoiceChat : NetworkBehaviour
 {
@@ -10,7 +11,7 @@ public class PlayerVoiceChat : NetworkBehaviour
     string channel;
     public bool hasJoinedChannel = false;
 
-    public async void SetupVoiceChat(string id)
+    public async Task SetupVoiceChat(string id)
     {
         hasJoinedChannel = false;
 
@@ -44,7 +45,7 @@ public class PlayerVoiceChat : NetworkBehaviour
 
     private void OnDestroy()
     {
-        if (VivoxService.Instance.IsLoggedIn)
+        if (IsOwner && VivoxService.Instance.IsLoggedIn)
         {
             VivoxService.Instance.LogoutAsync().ContinueWith(task =>
             {

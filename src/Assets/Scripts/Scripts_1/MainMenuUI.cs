@@ -10,6 +10,7 @@ using Unity.Services.Relay;
 using Unity.Services.Relay.Models;
 using Unity.Netcode.Transports.UTP;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Unity.Services.Multiplayer;
 using Unity.Services.Vivox;
 
@@ -108,7 +109,7 @@ public class MainMenuUI : NetworkBehaviour
         {
             ulong clientId = NetworkManager.Singleton.LocalClientId;
 
-            var player = NetworkManager.Singleton.ConnectedClients[clientId].PlayerObject;
+            var player = NetworkManager.Singleton.SpawnManager.GetPlayerNetworkObject(clientId);
 
             player.GetComponent<PlayerMovement>().fromMenu();
             mainPanel.SetActive(false);
@@ -170,6 +171,8 @@ public class MainMenuUI : NetworkBehaviour
                 allocation.Key,
                 allocation.ConnectionData
             );
+            NetworkManager.Singleton.OnClientConnectedCallback -= OnClientConnected;
+            NetworkManager.Singleton.OnClientDisconnectCallback -= OnClientDisconnected;
             NetworkManager.Singleton.OnClientConnectedCallback += OnClientConnected;
             NetworkManager.Singleton.OnClientDisconnectCallback += OnClientDisconnected;
             NetworkManager.Singleton.StartHost();
@@ -195,7 +198,7 @@ public class MainMenuUI : NetworkBehaviour
             yield return null;
         }
         clientId = NetworkManager.Singleton.LocalClientId;
-        NetworkObject playerNetworkObject = NetworkManager.Singleton.ConnectedClients[clientId].PlayerObject;
+        NetworkObject playerNetworkObject = NetworkManager.Singleton.SpawnManager.GetPlayerNetworkObject(clientId);
         playerNetworkObject.GetComponent<PlayerHUD>().SetText(code);
         playerNetworkObject.GetComponent<PlayerMovement>().mainMenu = mainPanel;
         playerNetworkObject.GetComponent<PlayerMovement>().playerCamera.gameObject.SetActive(false);
@@ -204,17 +207,19 @@ public class MainMenuUI : NetworkBehaviour
 
         PlayerVoiceChat voiceChat = playerNetworkObject.GetComponent<PlayerVoiceChat>();
         voiceChat.settings = GetComponent<SettingsMenu>();
-        voiceChat.SetupVoiceChat(code);
+        Task voiceSetup = voiceChat.SetupVoiceChat(code);
 
         
         GetComponent<SettingsMenu>().player = playerNetworkObject.gameObject;
 
         Debug.Log($"ur client_ID: {NetworkManager.Singleton.LocalClientId}");
 
-        while (!voiceChat.hasJoinedChannel)
+        while (!voiceChat.hasJoinedChannel && !voiceSetup.IsCompleted)
         {
             yield return null;
         }
+        if (voiceSetup.IsFaulted)
+            Debug.LogError("Failed to set up voice chat: " + voiceSetup.Exception.InnerException.Message);
 
         playerNetworkObject.GetComponent<Grabber>().enabled = true;
         playerNetworkObject.GetComponent<PlayerMovement>().enabled = true;

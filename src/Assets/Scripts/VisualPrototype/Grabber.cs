@@ -172,7 +172,7 @@ public class Grabber : NetworkBehaviour
         NetworkObject _clientArm = NetworkManager.Singleton.SpawnManager.SpawnedObjects[armID];
         NetworkObject _serverPoint = NetworkManager.Singleton.SpawnManager.SpawnedObjects[pointID];
         NetworkObject _hitPoint = NetworkManager.Singleton.SpawnManager.SpawnedObjects[holdID];
-        NetworkObject user = NetworkManager.Singleton.ConnectedClients[id].PlayerObject;
+        NetworkObject user = NetworkManager.Singleton.SpawnManager.GetPlayerNetworkObject(id);
 
         _clientArm.name = (use_left ? "Left" : "Right") + "_Arm" + "_" + id.ToString();    
         _serverPoint.name = (use_left ? "Left" : "Right") + "_Point" + "_" + id.ToString();    
