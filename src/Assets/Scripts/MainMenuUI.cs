@@ -120,17 +120,17 @@ public class MainMenuUI : NetworkBehaviour
             Application.Quit();
         });
     }
-    private void OnClientDisconnected(ulong CurrentclientId)
+    private void OnClientDisconnected(ulong disconnectedClientId)
     {
         isOnServer = false;
-        Debug.Log($"Client {CurrentclientId} disconnected. id = {clientId}");
+        Debug.Log($"Client {disconnectedClientId} disconnected. id = {clientId}");
         foreach (var kvp in NetworkManager.Singleton.ConnectedClients)
         {
-            ulong remainCid = kvp.Key;
+            ulong remainingClientId = kvp.Key;
             NetworkClient client = kvp.Value;
             Grabber grab = client.PlayerObject.gameObject.GetComponent<Grabber>();
-            grab.SendRemoveArmsClientRpc(CurrentclientId, new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = new ulong[] { remainCid } } });
-            Debug.Log($"Client connected: ID = {remainCid}, PlayerObject = {client.PlayerObject}, GrabberClient = {grab}");
+            grab.SendRemoveArmsClientRpc(disconnectedClientId, new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = new ulong[] { remainingClientId } } });
+            Debug.Log($"Client connected: ID = {remainingClientId}, PlayerObject = {client.PlayerObject}, GrabberClient = {grab}");
         }
     }
 

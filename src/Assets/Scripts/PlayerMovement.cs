@@ -50,7 +50,7 @@ public class PlayerMovement : NetworkBehaviour
 
     private Vector3 savedPosition = Vector3.zero;
 
-    Quaternion cX;
+    Quaternion cameraYaw;
 
     public void fromMenu()
     {
@@ -111,7 +111,7 @@ public class PlayerMovement : NetworkBehaviour
                 {
                     transform.position = savedPosition;
 
-                    transform.rotation *= Quaternion.Euler(0, cX.eulerAngles.y, 0);
+                    transform.rotation *= Quaternion.Euler(0, cameraYaw.eulerAngles.y, 0);
 
                     characterController.enabled = true;
                 }
@@ -158,13 +158,13 @@ public class PlayerMovement : NetworkBehaviour
                 {
                     playerCamera.transform.localRotation = Quaternion.Euler(rotationX, 0, 0);
                     transform.rotation *= Quaternion.Euler(0, Input.GetAxis("Mouse X") * lookSpeed, 0);
-                    cX = Quaternion.Euler(0, transform.rotation.y, 0);
+                    cameraYaw = Quaternion.Euler(0, transform.rotation.y, 0);
                 }
                 else
                 {
-                    playerCamera.transform.localRotation = Quaternion.Euler(rotationX, cX.eulerAngles.y, 0);
+                    playerCamera.transform.localRotation = Quaternion.Euler(rotationX, cameraYaw.eulerAngles.y, 0);
 
-                    cX *= Quaternion.Euler(0, Input.GetAxis("Mouse X") * lookSpeed, 0);
+                    cameraYaw *= Quaternion.Euler(0, Input.GetAxis("Mouse X") * lookSpeed, 0);
 
                 }
                 

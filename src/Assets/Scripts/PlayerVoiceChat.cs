@@ -73,12 +73,12 @@ public class PlayerVoiceChat : NetworkBehaviour
     public void OnOutChanged(int index)
     {
         // Step 1: Pick the output device you want
-        var mic = VivoxService.Instance.AvailableOutputDevices[index];
+        var speaker = VivoxService.Instance.AvailableOutputDevices[index];
 
         // Step 2: Tell Vivox to actually use it
-        VivoxService.Instance.SetActiveOutputDeviceAsync(mic);
+        VivoxService.Instance.SetActiveOutputDeviceAsync(speaker);
 
-        Debug.Log($"Output changed to: {mic.DeviceName}");
+        Debug.Log($"Output changed to: {speaker.DeviceName}");
     }
     private void Update()
     {

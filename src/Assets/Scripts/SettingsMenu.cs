@@ -111,14 +111,14 @@ public class SettingsMenu : MonoBehaviour
             string option = resolutions[i].width + " x " + resolutions[i].height + " @ " + (math.round(resolutions[i].refreshRateRatio.value)) + "Hz";
             options.Add(option);
 
-            RefreshRate res = resolutions[i].refreshRateRatio;
-            RefreshRate ress = Screen.currentResolution.refreshRateRatio;
+            RefreshRate refreshRate = resolutions[i].refreshRateRatio;
+            RefreshRate currentRefreshRate = Screen.currentResolution.refreshRateRatio;
 
             if (resolutions[i].width == Screen.currentResolution.width)
             {
                 if (resolutions[i].height == Screen.currentResolution.height )
                 {
-                    if(res.value == ress.value)
+                    if(refreshRate.value == currentRefreshRate.value)
                     {
                         currentResolutionIndex = PlayerPrefs.GetInt("SelectedResolution", i);
                     }
@@ -156,14 +156,14 @@ public class SettingsMenu : MonoBehaviour
                 string option = resolutions[i].width + " x " + resolutions[i].height + " @ " + (math.round(resolutions[i].refreshRateRatio.value)) + "Hz";
                 options.Add(option);
 
-                RefreshRate res = resolutions[i].refreshRateRatio;
-                RefreshRate ress = Screen.currentResolution.refreshRateRatio;
+                RefreshRate refreshRate = resolutions[i].refreshRateRatio;
+                RefreshRate currentRefreshRate = Screen.currentResolution.refreshRateRatio;
 
                 
 
                 if (resolutions[i].width == Screen.currentResolution.width)
                 {
-                    if (resolutions[i].height == Screen.currentResolution.height && res.value == ress.value)
+                    if (resolutions[i].height == Screen.currentResolution.height && refreshRate.value == currentRefreshRate.value)
                     {
                         SetResolution(i);
 

@@ -208,8 +208,8 @@ public class Grabber : NetworkBehaviour
 
             bool use_left = _client_Arm.name.Split("_")[0] == "Left";
             Vector3 _armStart = _user.transform.position;
-            Vector3 Offset = _user.transform.right * (use_left ? armSize : -armSize);
-            _armStart = _armStart + Offset;
+            Vector3 shoulderOffset = _user.transform.right * (use_left ? armSize : -armSize);
+            _armStart = _armStart + shoulderOffset;
             Vector3 _armEnd = _server_Point.transform.position;
 
             _client_Arm.transform.localScale = new Vector3(armSize, (_armEnd - _armStart).magnitude + armSize, armSize);
@@ -249,8 +249,8 @@ public class Grabber : NetworkBehaviour
             if (hit_point_left != null && player_left_arm != null)
             {
                 Vector3 springPlayerPos = player.transform.position;
-                Vector3 playerPos = player.transform.right * armSize;
-                springPlayerPos = springPlayerPos + playerPos;
+                Vector3 shoulderOffset = player.transform.right * armSize;
+                springPlayerPos = springPlayerPos + shoulderOffset;
                 Vector3 springHitPos = hit_point_left.transform.position;
                 Vector3 playerDirection = springHitPos - springPlayerPos;
                 float currentLength = playerDirection.magnitude;
@@ -277,8 +277,8 @@ public class Grabber : NetworkBehaviour
             if (hit_point_right != null && player_right_arm != null)
             {
                 Vector3 springPlayerPos = player.transform.position;
-                Vector3 playerPos = player.transform.right * -armSize;
-                springPlayerPos = springPlayerPos + playerPos;
+                Vector3 shoulderOffset = player.transform.right * -armSize;
+                springPlayerPos = springPlayerPos + shoulderOffset;
                 Vector3 springHitPos = hit_point_right.transform.position;
                 Vector3 playerDirection = springHitPos - springPlayerPos;
                 float currentLength = playerDirection.magnitude;
