@@ -42,7 +42,7 @@ public class PlayerMovement : NetworkBehaviour
         }
         if (!IsOwner)
         {
-            playerCamera.GetComponent<Camera>().enabled = false;
+            playerCamera.enabled = false;
             playerCamera.gameObject.SetActive(false);
         }
     }
@@ -57,7 +57,7 @@ public class PlayerMovement : NetworkBehaviour
         Cursor.lockState = CursorLockMode.Locked;
         Cursor.visible = false;
         playerCamera.gameObject.SetActive(true);
-        playerCamera.GetComponent<Camera>().enabled = true;
+        playerCamera.enabled = true;
     }
 
     void FixedUpdate()
@@ -86,10 +86,10 @@ public class PlayerMovement : NetworkBehaviour
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             playerCamera.gameObject.SetActive(false);
-            playerCamera.GetComponent<Camera>().enabled = false;
+            playerCamera.enabled = false;
             mainMenu.SetActive(true);
            
-            mainMenu.gameObject.transform.position = new Vector3(mainMenu.gameObject.transform.position.x, gameObject.transform.position.y, mainMenu.gameObject.transform.position.z);
+            mainMenu.transform.position = new Vector3(mainMenu.transform.position.x, gameObject.transform.position.y, mainMenu.transform.position.z);
 
             
         }

@@ -77,7 +77,7 @@ public class Grabber : NetworkBehaviour
             FixedJoint serverPointJoint = serverPoint.AddComponent<FixedJoint>();
             serverPointJoint.connectedBody = hitRB;
 
-            createVisualClientRpc(clientArm.GetComponent<NetworkObject>().NetworkObjectId, serverPoint.GetComponent<NetworkObject>().NetworkObjectId, hitPointID, senderID, use_Left, hitGameobject.gameObject.GetComponent<Rigidbody>().isKinematic);
+            createVisualClientRpc(clientArm.GetComponent<NetworkObject>().NetworkObjectId, serverPoint.GetComponent<NetworkObject>().NetworkObjectId, hitPointID, senderID, use_Left, hitGameobject.GetComponent<Rigidbody>().isKinematic);
         }
         else
         {
@@ -88,7 +88,7 @@ public class Grabber : NetworkBehaviour
             FixedJoint serverPointJoint = serverPoint.AddComponent<FixedJoint>();
             serverPointJoint.connectedBody = hitRB;
 
-            createVisualClientRpc(clientArm.GetComponent<NetworkObject>().NetworkObjectId, serverPoint.GetComponent<NetworkObject>().NetworkObjectId, hitPointID, senderID, use_Left, hitGameobject.gameObject.GetComponent<Rigidbody>().isKinematic);
+            createVisualClientRpc(clientArm.GetComponent<NetworkObject>().NetworkObjectId, serverPoint.GetComponent<NetworkObject>().NetworkObjectId, hitPointID, senderID, use_Left, hitGameobject.GetComponent<Rigidbody>().isKinematic);
         }
     }
 
